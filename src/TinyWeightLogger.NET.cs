@@ -212,6 +212,7 @@ namespace NetWiCo
             TimeSpan _elapsed = DateTime.Now.Subtract(lastProcessedServerRequest);
             if (_elapsed.TotalMilliseconds > SERVER_RESPONSE_LIMIT)
             {
+                lastProcessedServerRequest = DateTime.Now;
                 string result = string.Empty;
                 // Commands are trimmed and uppercased, so "echo " and "ECHO" match alike; the same
                 // uppercasing applies to the HISTORY argument.
