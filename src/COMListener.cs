@@ -642,7 +642,7 @@ namespace NetWiCo
                 #region PARSING INPUT
                 bool isNegative = false;
                 string strWeightMatch = weightMatch.ToString();
-                double dResult;
+                decimal dResult;
 
                 // Optional cut: WeightSubstring1 skips that many characters and WeightSubstring2,
                 // if positive and within range, sets the length. With "ST+00123kg", 3 and 5 give
@@ -667,14 +667,14 @@ namespace NetWiCo
 
                 // The number is parsed in the current culture, so the decimal separator follows
                 // the system locale.
-                if (double.TryParse(strWeightMatch, out dResult))
+                if (decimal.TryParse(strWeightMatch, out dResult))
                 {
                     // Tons become kilograms: 1.25 t gives 1250 kg. A leftover fraction such as
                     // 1.2345 t → 1234.5 kg is flagged as a unit mismatch.
                     if (config.Format.MeasureUnit == MeasureUnits.tons)
                         dResult *= 1000;
 
-                    double remains = dResult - Math.Floor(dResult);
+                    decimal remains = dResult - Math.Floor(dResult);
                     if (remains > 0)
                     {
                         errorState = ErrorCodes.divideError;

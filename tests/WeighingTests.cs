@@ -46,6 +46,11 @@ namespace NetWiCo.Tests
                 rig.Weigh(1, "ST,GS,+1.250t");
 
                 Assert.Equal("1;1250", rig.Received());
+
+                // 1.001 * 1000 vyjde ve dvojité přesnosti těsně pod 1001.
+                System.Threading.Thread.Sleep(300);
+                rig.Weigh(1, "ST,GS,+1.001t");
+                Assert.Equal("1;1001", rig.Received());
             }
         }
 
