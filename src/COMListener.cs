@@ -257,7 +257,7 @@ namespace NetWiCo
             {
                 // Watchdog: the timeout is checked only once a reading has been seen, so a silent
                 // scale at start is not reported.
-                if (weightCurrentStandStillValue != -1 && weightCurrentDisplayValue != 0)
+                if (weightCurrentStandStillValue != -1 || weightCurrentDisplayValue != 0)
                 {
                     _elapsed = DateTime.Now.Subtract(weightLastDisplayReadTime);
                     // No data for longer than one timer interval resets state to "no reading",
