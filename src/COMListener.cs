@@ -424,6 +424,7 @@ namespace NetWiCo
 
         public void Stop()
         {
+            timer.Stop();
             if (comport.IsOpen)
                 comport.Close();
             // Dispose follows Close, so a stopped listener cannot be started again and needs a new
