@@ -6,6 +6,7 @@ using System.IO.Ports;
 using System.Collections;
 using System.Text.RegularExpressions;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using NetWiCoLib;
 
 namespace NetWiCo
@@ -250,6 +251,7 @@ namespace NetWiCo
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         void Timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             TimeSpan _elapsed;
@@ -343,6 +345,7 @@ namespace NetWiCo
 
         public string WeightHistory
         {
+            [MethodImpl(MethodImplOptions.Synchronized)]
             get
             {
                 StringBuilder builder = new StringBuilder();
@@ -576,6 +579,7 @@ namespace NetWiCo
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private bool ProcessPortData(string readData)
         {
             bool isValid = true;
