@@ -671,8 +671,8 @@ namespace NetWiCo
                 }
 
                 // The number is parsed in the current culture, so the decimal separator follows
-                // the system locale.
-                if (decimal.TryParse(strWeightMatch, out dResult))
+                // the system locale; the styles are those of double.TryParse.
+                if (decimal.TryParse(strWeightMatch, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, null, out dResult))
                 {
                     // Tons become kilograms: 1.25 t gives 1250 kg. A leftover fraction such as
                     // 1.2345 t → 1234.5 kg is flagged as a unit mismatch.
