@@ -352,16 +352,16 @@ namespace NetWiCo
                 
                 // weightHistory holds pairs in order: a DateTime and then its int weight. Each
                 // pair becomes one "time;weight" line.
-                IEnumerator nene = weightHistory.GetEnumerator();
-                while (nene.MoveNext())
+                IEnumerator historyEnumerator = weightHistory.GetEnumerator();
+                while (historyEnumerator.MoveNext())
                 {
-                    builder.Append(((DateTime)nene.Current).ToLongTimeString());
+                    builder.Append(((DateTime)historyEnumerator.Current).ToLongTimeString());
                     // The second MoveNext reads the weight of the pair; a trailing time with no
                     // weight is printed alone.
-                    if (nene.MoveNext())
+                    if (historyEnumerator.MoveNext())
                     {
                         builder.Append(";");
-                        builder.Append(nene.Current);                        
+                        builder.Append(historyEnumerator.Current);                        
                     }
                     builder.Append("\n");
                 }
