@@ -588,9 +588,9 @@ namespace NetWiCo
             if (config.Format.ValidityTest != null)
             {
                 isValid = false;
-                Match vaildityMatch = config.Format.ValidityTest.Match(readData);
+                Match validityMatch = config.Format.ValidityTest.Match(readData);
 
-                if (vaildityMatch.Success)
+                if (validityMatch.Success)
                 {
                     // Optional bit check on one byte of the match: bit BitFlagPosition of the
                     // character at BitFlagTestCharIndex must equal BitFlagValue. With position 2,
@@ -598,7 +598,7 @@ namespace NetWiCo
                     if (config.Format.BitFlagTestPerform)
                     {
                         bool isBitTestValid = false;
-                        byte[] matchBytes = Encoding.ASCII.GetBytes(vaildityMatch.ToString());
+                        byte[] matchBytes = Encoding.ASCII.GetBytes(validityMatch.ToString());
 
                         // A match too short to hold the flag byte fails the bit test.
                         if (matchBytes.Length > config.Format.BitFlagTestCharIndex)
