@@ -756,7 +756,7 @@ namespace NetWiCo
                     // The stack holds every valid reading since the last check. GetValuesRange
                     // fills min and max and returns a spread compared to
                     // MaximumAcceptableWeightRange.
-                    int _goodData = Tools.GetValuesRange(weightReadBuffer, ref _weightMin, ref _weightMax);
+                    int _weightRange = Tools.GetValuesRange(weightReadBuffer, ref _weightMin, ref _weightMax);
                     int _readDiff = weightCurrentDisplayValue - _weightMin;
 
                     if (_readDiff < 0)
@@ -766,9 +766,9 @@ namespace NetWiCo
                     // MaximumAcceptableWeightRange. When the maximum is at or below
                     // MAX_LOGGED_REMAINDERS (3), the minimum must also be close to the last
                     // display value.
-                    if (((_weightMax > MAX_LOGGED_REMAINDERS) && (config.Output.MaximumAcceptableWeightRange > _goodData))
+                    if (((_weightMax > MAX_LOGGED_REMAINDERS) && (config.Output.MaximumAcceptableWeightRange > _weightRange))
                         ||
-                        ((_weightMax <= MAX_LOGGED_REMAINDERS) && (config.Output.MaximumAcceptableWeightRange > _goodData)
+                        ((_weightMax <= MAX_LOGGED_REMAINDERS) && (config.Output.MaximumAcceptableWeightRange > _weightRange)
                         && config.Output.MaximumAcceptableWeightRange > _readDiff))
                     {
                         errorState = ErrorCodes.ok;
